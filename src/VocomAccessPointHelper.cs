@@ -160,7 +160,7 @@ namespace MimeRex.AccessPoints
             return preferredDevice.IsProtectedVocomAP && ssid.ToString() == preferredDevice.Ssid;
         }
 
-        public static bool IsVocomApSsid(NetworkIdentifier ssid, PreferredDevice preferredDevice)
+        public static bool IsVocomApSsid(this NetworkIdentifier ssid, PreferredDevice preferredDevice)
         {
             return IsVocomApSsid(ssid.ToString()) || IsProtectedVocomApSsid(ssid, preferredDevice);
         }

@@ -4,7 +4,7 @@ using ManagedNativeWifi;
 namespace MimeRex.AccessPoints
 {
   /// <summary>
-  /// Snapshot of one wireless adapter taken when it is built; only the connected Synelio access
+  /// Snapshot of one wireless adapter taken when it is built; only the connected Vocom access
   /// point can change afterwards.
   /// </summary>
   public class WlanInterfaceInfo : IEquatable<WlanInterfaceInfo>
@@ -13,7 +13,7 @@ namespace MimeRex.AccessPoints
     {
       Id = interfaceInfo.Id;
       Description = interfaceInfo.Description;
-      InterfaceState = interfaceInfo.State;
+      InterfaceState = (InterfaceState)interfaceInfo.State;
 
       // Only the connection-info subtype carries connection details; a plain interface info leaves
       // ConnectedProfileName null.
@@ -54,22 +54,22 @@ namespace MimeRex.AccessPoints
     public string ConnectedProfileName { get; }
 
     /// <summary>
-    /// Gets the connected Synelio AccessPoint
+    /// Gets the connected Vocom AccessPoint
     /// </summary>
-    public SynelioAccessPoint ConnectedSynelioAP { get; private set; }
+    public VocomAccessPoint ConnectedVocomAP { get; private set; }
 
     /// <summary>
     /// Gets the interface state
     /// </summary>
     public VapState State
     {
-      // A linked Synelio access point decides the state first; only without one does the
+      // A linked Vocom access point decides the state first; only without one does the
       // adapter's raw state matter.
       get
       {
-        if (ConnectedSynelioAP != null)
+        if (ConnectedVocomAP != null)
         {
-          return ConnectedSynelioAP.IsPreferred ? VapState.ConnectedToPreferredSynelioAP : VapState.ConnectedToSynelioAP;
+          return ConnectedVocomAP.IsPreferred ? VapState.ConnectedToPreferredVocomAP : VapState.ConnectedToVocomAP;
         }
 
         // Any raw state other than Disconnected, including Associating or Authenticating, counts
@@ -81,7 +81,7 @@ namespace MimeRex.AccessPoints
     /// <summary>
     /// Gets a value indicating whether IPv6 is enabled on the network interface or not
     /// </summary>
-    public bool IsIPv6Enabled => SynelioAccessPointHelper.IsIPv6Enabled(Id);
+    public bool IsIPv6Enabled => VocomAccessPointHelper.IsIPv6Enabled(Id);
 
     /// <summary>
     /// Gets a value indicating whether this interface is free or not
@@ -89,29 +89,29 @@ namespace MimeRex.AccessPoints
     public bool IsFreeInterface => InterfaceState == InterfaceState.Disconnected;
 
     /// <summary>
-    /// Gets a value indicating whether this interface is connected to the Synelio AP or not
+    /// Gets a value indicating whether this interface is connected to the Vocom AP or not
     /// </summary>
-    public bool IsConnectedToSynelioAP => ConnectedSynelioAP != null;
+    public bool IsConnectedToVocomAP => ConnectedVocomAP != null;
 
     /// <summary>
-    /// Gets a value indicating whether this interface is connected to the preferred Synelio AP or not
+    /// Gets a value indicating whether this interface is connected to the preferred Vocom AP or not
     /// </summary>
-    public bool IsConnectedToPreferredSynelioAP => State == VapState.ConnectedToPreferredSynelioAP;
+    public bool IsConnectedToPreferredVocomAP => State == VapState.ConnectedToPreferredVocomAP;
 
     /// <summary>
-    /// Sets the connected Synelio AccessPoint
+    /// Sets the connected Vocom AccessPoint
     /// </summary>
-    public void SetConnected(SynelioAccessPoint connectedSynelioAP)
+    public void SetConnected(VocomAccessPoint connectedVocomAP)
     {
       // Passing null unlinks the access point, so State falls back to free or unavailable.
-      ConnectedSynelioAP = connectedSynelioAP;
+      ConnectedVocomAP = connectedVocomAP;
     }
 
     public override string ToString()
     {
       return string.Format(
-        "Id: {0}, Description: <{1}>, InterfaceState: {2}, State: {3}, ConnectedProfileName: {4}, ConnectedSynelioAP: <{5}>",
-        Id, Description, InterfaceState, State, ConnectedProfileName, ConnectedSynelioAP
+        "Id: {0}, Description: <{1}>, InterfaceState: {2}, State: {3}, ConnectedProfileName: {4}, ConnectedVocomAP: <{5}>",
+        Id, Description, InterfaceState, State, ConnectedProfileName, ConnectedVocomAP
       );
     }
 
@@ -142,7 +142,7 @@ namespace MimeRex.AccessPoints
       value &= Equals(Description, other.Description);
       value &= Equals(InterfaceState, other.InterfaceState);
       value &= Equals(ConnectedProfileName, other.ConnectedProfileName);
-      value &= Equals(ConnectedSynelioAP, other.ConnectedSynelioAP);
+      value &= Equals(ConnectedVocomAP, other.ConnectedVocomAP);
       // State is derived from the fields already compared, but it also depends on IsPreferred of
       // the access point, which the access point's own equality may not cover.
       value &= Equals(State, other.State);
@@ -186,7 +186,7 @@ namespace MimeRex.AccessPoints
         hashCode = (hashCode*397) ^ (Description != null ? Description.GetHashCode() : 0);
         hashCode = (hashCode*397) ^ InterfaceState.GetHashCode();
         hashCode = (hashCode*397) ^ (ConnectedProfileName != null ? ConnectedProfileName.GetHashCode() : 0);
-        hashCode = (hashCode*397) ^ (ConnectedSynelioAP != null ? ConnectedSynelioAP.GetHashCode() : 0);
+        hashCode = (hashCode*397) ^ (ConnectedVocomAP != null ? ConnectedVocomAP.GetHashCode() : 0);
         hashCode = (hashCode*397) ^ State.GetHashCode();
         return hashCode;
       }

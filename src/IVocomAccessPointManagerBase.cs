@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using SynelioInterface.Data;
+using VocomInterface.Data;
 
 namespace MimeRex.AccessPoints
 {
@@ -20,29 +20,29 @@ namespace MimeRex.AccessPoints
     FreeInterface,
 
     /// <summary>
-    /// One interface is connected to a Synelio AP
+    /// One interface is connected to a Vocom AP
     /// </summary>
-    ConnectedToSynelioAP,
+    ConnectedToVocomAP,
 
     /// <summary>
-    /// One interface is connected to the preferred Synelio AP
+    /// One interface is connected to the preferred Vocom AP
     /// </summary>
-    ConnectedToPreferredSynelioAP
+    ConnectedToPreferredVocomAP
   }
 
   /// <summary>
   /// Connect, disconnect and profile removal, each reporting success as a bool.
   /// </summary>
-  public interface ISynelioAccessPointManagerBase
+  public interface IVocomAccessPointManagerBase
   {
-    Task<bool> ConnectAsync(SynelioAccessPoint synelioAP, Guid adapterId);
-    Task<bool> DisconnectAsync(SynelioAccessPoint synelioAP, bool deleteProfile = false);
+    Task<bool> ConnectAsync(VocomAccessPoint vocomAP, Guid adapterId);
+    Task<bool> DisconnectAsync(VocomAccessPoint vocomAP, bool deleteProfile = false);
     /// <summary>
     /// Works from the preferred device instead of a specific access point; deleteProfile also
     /// removes the stored profile.
     /// </summary>
     Task<bool> SafeDisconnectAsync(PreferredDevice preferredDevice, bool deleteProfile = false);
-    bool DeleteProfile(SynelioAccessPoint synelioAP, Guid adapterId);
+    bool DeleteProfile(VocomAccessPoint vocomAP, Guid adapterId);
     /// <summary>
     /// The overloads differ in how the profile is selected: by access point and adapter, by adapter
     /// and name, or by name alone.

@@ -1,0 +1,7 @@
+namespace VocomInterface.Logging;
+
+public enum LogLevel {
+    Detail,
+
+    Verbose,
+}
