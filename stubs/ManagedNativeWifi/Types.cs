@@ -42,7 +42,7 @@ public class InterfaceInfo(Guid id, string description, InterfaceState state) {
 }
 
 public class InterfaceConnectionInfo(InterfaceInfo info, string? profileName) : InterfaceInfo(info.Id, info.Description, info.State) {
-    public bool IsConnected => profileName is not null;
+    public bool IsConnected => ProfileName is not null;
 
     public ConnectionMode ConnectionMode => IsConnected ? ConnectionMode.Profile : ConnectionMode.Invalid;
 
