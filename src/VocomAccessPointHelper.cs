@@ -24,7 +24,7 @@ namespace MimeRex.AccessPoints
         /// </summary>
         public static void GlobalVocomNetworkProfileLock(Action action)
         {
-            var mutex = new Mutex(false, VocomNetworkProfileLockName);
+            using var mutex = new Mutex(false, VocomNetworkProfileLockName);
             try
             {
                 mutex.WaitOne();
@@ -167,7 +167,7 @@ namespace MimeRex.AccessPoints
 
         public static bool IsVocomApSsid(string ssid)
         {
-            return !string.IsNullOrEmpty(ssid) && Regex.Match(ssid, @"Vocom2[DT]_7[13]\d{5}").Success;
+            return !string.IsNullOrEmpty(ssid) && Regex.Match(ssid, @"^Vocom2[DT]_7[13]\d{5}$").Success;
         }
 
         /// <returns>"&lt;unknown&gt;" if serial number is not supported</returns>

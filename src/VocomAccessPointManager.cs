@@ -279,13 +279,13 @@ namespace MimeRex.AccessPoints
             IList<int> connectedSerialNumbers = getConnectedSerialNumbers?.Invoke();
             // Second pass: networks without a saved profile whose SSID is not already listed. When
             // no serial-number source is given, connectedSerialNumbers is null and every such
-            // network is dismissed. Otherwise a network is kept only when its serial number is not
-            // in the returned list.
+            // network is kept. Otherwise a network is kept only when its serial number is not in
+            // the returned list.
             foreach (AvailableNetworkPack availableNetwork2 in from item in networks
                                                                 where string.IsNullOrEmpty(item.ProfileName) && vocomAPs.All((VocomAccessPoint ap) => ap.Ssid != item.Ssid.ToString())
                                                                 select item)
             {
-                if (connectedSerialNumbers != null && !connectedSerialNumbers.Contains(VocomAccessPointHelper.GetDeviceSerialNumber(availableNetwork2.Ssid.ToString(), preferredDevice)))
+                if (connectedSerialNumbers == null || !connectedSerialNumbers.Contains(VocomAccessPointHelper.GetDeviceSerialNumber(availableNetwork2.Ssid.ToString(), preferredDevice)))
                 {
                     vocomAPs.Add(new VocomAccessPoint(availableNetwork2, knownAccessPointCache, preferredDevice, Guid.Empty, networks));
                 }
@@ -593,12 +593,16 @@ namespace MimeRex.AccessPoints
                 Logger.Debug($"VAP {nameof(IVocomAccessPointManagerBase.SafeDisconnectAsync)} SKIPPED: {nameof(PreferredDevice.IsEmpty)}", nameof(IVocomAccessPointManagerBase.SafeDisconnectAsync));
                 return true;
             }
-            // Refreshes the lists first so the connected adapter is current. Runs outside
-            // dataLock, unlike the discovery pass.
-            UpdateInterfaceAndVocomLists(preferredDevice);
-            // Protected devices are matched by SSID, all others by serial number. If no match is
-            // found, DisconnectAsync receives null and returns false.
-            VocomAccessPoint apToDisconnect = preferredDevice.IsProtectedVocomAP ? VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.Ssid == preferredDevice.Ssid) : VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.SerialNumber == preferredDevice.SerialNumber);
+            VocomAccessPoint apToDisconnect;
+            lock (dataLock)
+            {
+                // Refreshes the lists first so the connected adapter is current. Runs inside
+                // dataLock, like the discovery pass.
+                UpdateInterfaceAndVocomLists(preferredDevice);
+                // Protected devices are matched by SSID, all others by serial number. If no match is
+                // found, DisconnectAsync receives null and returns false.
+                apToDisconnect = preferredDevice.IsProtectedVocomAP ? VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.Ssid == preferredDevice.Ssid) : VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.SerialNumber == preferredDevice.SerialNumber);
+            }
             return await ((IVocomAccessPointManagerBase)this).DisconnectAsync(apToDisconnect, deleteProfile);
         }
 

@@ -41,7 +41,7 @@ public class ManagerTests : AirTest {
     }
 
     [Fact]
-    public void Discovery_dismisses_devices_connected_by_other_means_and_all_without_a_source() {
+    public void Discovery_dismisses_only_devices_connected_by_other_means() {
         Air(Ap(Std, "v2t7100001", 80), Ap(DoIp, "v2d7300002", 40));
 
         var manager = new VocomAccessPointManager(() => new List<int> { 7100001 });
@@ -50,7 +50,7 @@ public class ManagerTests : AirTest {
         withoutSource.ProcessNetworksAndDiscoverVocoms();
 
         Assert.Equal(new[] { 7300002 }, manager.VocomAccessPoints.Select(ap => ap.SerialNumber));
-        Assert.Empty(withoutSource.VocomAccessPoints);
+        Assert.Equal(new[] { 7100001, 7300002 }, withoutSource.VocomAccessPoints.Select(ap => ap.SerialNumber));
         Assert.Equal(VapState.FreeInterface, withoutSource.State);
     }
 
@@ -160,13 +160,25 @@ public class ManagerTests : AirTest {
         Air(Ap(Std, "v2t7100001", 80));
         var preferredDevice = new PreferredDevice(7100001, null, null);
         Vocom2Registry.PreferredDevice = preferredDevice;
-        var vocomManager = Discover();
+        Action? duringRefresh = null;
+        var vocomManager = new VocomAccessPointManager(() => { duringRefresh?.Invoke(); return new List<int>(); });
         IVocomAccessPointManagerBase manager = vocomManager;
+        vocomManager.ProcessNetworksAndDiscoverVocoms();
         Assert.True(await vocomManager.AutoConnectPreferredVocom());
 
         Assert.True(await manager.SafeDisconnectAsync(PreferredDevice.Empty));
         Assert.True(VocomAccessPointList.IsPreferredDeviceConnected(preferredDevice));
+        // A discovery pass started while the lists are refreshed waits for the refresh to end.
+        Task discovery = Task.CompletedTask;
+        bool discoveryRanMeanwhile = true;
+        duringRefresh = () => {
+            duringRefresh = null;
+            discovery = Task.Run(vocomManager.ProcessNetworksAndDiscoverVocoms);
+            discoveryRanMeanwhile = discovery.Wait(300);
+        };
         Assert.True(await manager.SafeDisconnectAsync(preferredDevice, deleteProfile: true));
+        await discovery;
+        Assert.False(discoveryRanMeanwhile);
 
         Assert.False(VocomAccessPointList.IsPreferredDeviceConnected(preferredDevice));
         Assert.False(manager.DeleteProfile(AdapterA, Std));
