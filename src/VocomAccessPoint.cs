@@ -117,8 +117,6 @@ public class VocomAccessPoint : ICloneable, IEquatable<VocomAccessPoint> {
     /// snapshots unequal.
     /// </summary>
     public bool Equals(VocomAccessPoint? other) {
-        bool temp = true;
-
         if (other is null) {
             return false;
         }
@@ -127,8 +125,7 @@ public class VocomAccessPoint : ICloneable, IEquatable<VocomAccessPoint> {
             return true;
         }
 
-        return temp
-            && Equals(SerialNumber, other.SerialNumber)
+        return Equals(SerialNumber, other.SerialNumber)
             && Equals(Ssid, other.Ssid)
             && Equals(Variant, other.Variant)
             && Equals(IsPreferred, other.IsPreferred)

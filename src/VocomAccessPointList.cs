@@ -28,7 +28,7 @@ public class VocomAccessPointList {
 
         VocomAccessPointHelper.SafeInvokeNativeWifi(() => {
             // Cache the list of APs 
-            networks = (from AvailableNetworkPack item in NativeWifi.EnumerateAvailableNetworks()
+            networks = (from item in NativeWifi.EnumerateAvailableNetworks()
                        where item.BssType == BssType.Infrastructure && string.IsNullOrEmpty(item.ProfileName) && VocomAccessPointHelper.IsVocomApSsid(item.Ssid, preferredDevice)
                        orderby item.SignalQuality
                        select item).ToArray();

@@ -249,7 +249,7 @@ namespace MimeRex.AccessPoints
             {
                 interfaces =
                     (from item in NativeWifi.EnumerateInterfaceConnections()
-                     where item.State != 0
+                     where item.State != ManagedNativeWifi.InterfaceState.NotReady
                      orderby item.Description
                      select item).ConvertEach((InterfaceConnectionInfo interfaceInfo) => new WlanInterfaceInfo(interfaceInfo)).ToArray();
             });
