@@ -155,13 +155,13 @@ namespace MimeRex.AccessPoints
                 // as it is.
                 PreferredWiFiAdapter = Guid.Empty;
                 knownAccessPointCache.Clear();
-                VapState oldSate = State;
+                VapState oldState = State;
                 int oldPreferredSN = PreferredDeviceSerialNumber;
                 // NoAvailableInterface is signalled once. Repeated suspends do not fire again.
-                if (oldSate != VapState.NoAvailableInterface)
+                if (oldState != VapState.NoAvailableInterface)
                 {
                     State = VapState.NoAvailableInterface;
-                    NotifyVocomAccessPointManagerStateChanged(oldSate, State, oldPreferredSN, VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.IsPreferred));
+                    NotifyVocomAccessPointManagerStateChanged(oldState, State, oldPreferredSN, VocomAccessPoints.FirstOrDefault((VocomAccessPoint ap) => ap.IsPreferred));
                 }
             }
         }
@@ -281,17 +281,17 @@ namespace MimeRex.AccessPoints
             // no serial-number source is given, connectedSerialNumbers is null and every such
             // network is kept. Otherwise a network is kept only when its serial number is not in
             // the returned list.
-            foreach (AvailableNetworkPack availableNetwork2 in from item in networks
-                                                                where string.IsNullOrEmpty(item.ProfileName) && vocomAPs.All((VocomAccessPoint ap) => ap.Ssid != item.Ssid.ToString())
-                                                                select item)
+            foreach (AvailableNetworkPack availableNetwork in from item in networks
+                                                               where string.IsNullOrEmpty(item.ProfileName) && vocomAPs.All((VocomAccessPoint ap) => ap.Ssid != item.Ssid.ToString())
+                                                               select item)
             {
-                if (connectedSerialNumbers == null || !connectedSerialNumbers.Contains(VocomAccessPointHelper.GetDeviceSerialNumber(availableNetwork2.Ssid.ToString(), preferredDevice)))
+                if (connectedSerialNumbers == null || !connectedSerialNumbers.Contains(VocomAccessPointHelper.GetDeviceSerialNumber(availableNetwork.Ssid.ToString(), preferredDevice)))
                 {
-                    vocomAPs.Add(new VocomAccessPoint(availableNetwork2, knownAccessPointCache, preferredDevice, Guid.Empty, networks));
+                    vocomAPs.Add(new VocomAccessPoint(availableNetwork, knownAccessPointCache, preferredDevice, Guid.Empty, networks));
                 }
                 else
                 {
-                    Logger.Debug($"Dismissed {availableNetwork2.Ssid}", nameof(UpdateInterfaceAndVocomLists));
+                    Logger.Debug($"Dismissed {availableNetwork.Ssid}", nameof(UpdateInterfaceAndVocomLists));
                 }
             }
             if (Logger.IsActive(LogLevel.Verbose))
@@ -482,19 +482,18 @@ namespace MimeRex.AccessPoints
                 // Red unprotected or protected preferred devices use the stored password; all
                 // others use the passphrase derived by the access point.
                 string password = (vocomAP.PreferredDevice.IsProtectedVocomAP || vocomAP.PreferredDevice.IsRedUnprotectedVocomAP) ? vocomAP.PreferredDevice.Password : vocomAP.GetPassphrase();
-                string text2 = password;
-                string profileName = VocomAccessPointHelper.CreateProfile(vocomAP.Ssid, text2);
+                string profileXml = VocomAccessPointHelper.CreateProfile(vocomAP.Ssid, password);
                 VocomAccessPointHelper.SafeInvokeNativeWifi(delegate
                 {
-                    profileCreated = NativeWifi.SetProfile(adapterId, ProfileType.AllUser, profileName, null, true);
+                    profileCreated = NativeWifi.SetProfile(adapterId, ProfileType.AllUser, profileXml, null, true);
                 });
                 if (profileCreated)
                 {
-                    Logger.Debug($"VAP CREATE: {profileName} <{adapterId}> SUCCEEDED", nameof(IVocomAccessPointManagerBase.ConnectAsync));
+                    Logger.Debug($"VAP CREATE: {profileXml} <{adapterId}> SUCCEEDED", nameof(IVocomAccessPointManagerBase.ConnectAsync));
                 }
                 else
                 {
-                    Logger.Error($"VAP CREATE: {profileName} <{adapterId}> FAILED!", nameof(IVocomAccessPointManagerBase.ConnectAsync));
+                    Logger.Error($"VAP CREATE: {profileXml} <{adapterId}> FAILED!", nameof(IVocomAccessPointManagerBase.ConnectAsync));
                 }
             });
             // Without a saved profile there is nothing to connect to, so the method stops before
